@@ -12,7 +12,7 @@ namespace Brisavik {
   /// <summary>
   /// Returns the file's SHA-256 as Base64, the same form that is stored in the uninstall key.
   /// </summary>
-  static string Digest(string path){
+  internal static string Digest(string path){
    using(var sha=System.Security.Cryptography.SHA256.Create())
    using(var stream=File.OpenRead(path))return Convert.ToBase64String(sha.ComputeHash(stream));
   }

@@ -95,4 +95,82 @@ namespace Brisavik {
   /// </summary>
   public void Request(string msg){host.BeginInvoke(new Action(delegate{host.Dispatch(msg);}));}
  }
+ static class Storage {
+  internal static readonly string Data=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Brisavik");
+  sealed class Opened:List<FileStream>,IDisposable{public void Dispose(){ForEach(delegate(FileStream s){s.Dispose();});}}
+  static long Millis(DateTime t){return (long)(t-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalMilliseconds;}
+  internal static string[] ReadEvents(){var log=Path.Combine(Data,"events.log");return File.Exists(log)?File.ReadAllLines(log):new string[0];}
+  internal static void Event(string data){Directory.CreateDirectory(Data);File.AppendAllText(Path.Combine(Data,"events.log"),data+Environment.NewLine);}
+  /// <summary>
+  /// Writes a temp file in Data first and then replaces or moves it, so session.json is never
+  /// half-written.
+  /// </summary>
+  internal static void Checkpoint(string data){
+   Directory.CreateDirectory(Data);var file=Path.Combine(Data,"session.json");var temp=Path.Combine(Data,Guid.NewGuid().ToString("N")+".tmp");
+   File.WriteAllText(temp,data);
+   try{if(File.Exists(file))File.Replace(temp,file,null);else File.Move(temp,file);}finally{if(File.Exists(temp))File.Delete(temp);}
+  }
+  /// <summary>
+  /// Walks the folder and its subfolders without following reparse points, counting the folders it
+  /// may not read, and hands the files on in batches.
+  /// </summary>
+  internal static object Scan(string root,CancellationToken token,Action<List<Dictionary<string,object>>> onBatch){
+   int count=0,skipped=0;var part=new List<Dictionary<string,object>>();var folders=new Stack<DirectoryInfo>();folders.Push(new DirectoryInfo(root));
+   while(folders.Count>0){
+    token.ThrowIfCancellationRequested();FileSystemInfo[] entries;
+    try{entries=folders.Pop().GetFileSystemInfos();}catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException){skipped++;continue;}
+    foreach(var e in entries){
+     var f=e as FileInfo;
+     if(f==null){if((e.Attributes&FileAttributes.ReparsePoint)==0)folders.Push((DirectoryInfo)e);continue;}
+     part.Add(new Dictionary<string,object>{{"path",f.FullName},{"size",f.Length},{"modified",Millis(f.LastWriteTimeUtc)}});count++;
+     if(part.Count==300){onBatch(part);part=new List<Dictionary<string,object>>();token.ThrowIfCancellationRequested();}
+    }
+   }
+   if(part.Count>0)onBatch(part);
+   return new{files=count,skipped=skipped};
+  }
+  internal static object Hash(Dictionary<string,object> arg){
+   var paths=(System.Collections.ArrayList)arg["paths"];var hashes=new string[paths.Count];
+   for(int i=0;i<hashes.Length;i++)try{hashes[i]=App.Digest((string)paths[i]);}catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException){}
+   return hashes;
+  }
+  internal static object Preview(Dictionary<string,object> arg){
+   var path=(string)arg["path"];var ext=Path.GetExtension(path).ToLowerInvariant();
+   if(Array.IndexOf(new[]{".png",".jpg",".jpeg",".gif",".bmp"},ext)>=0&&new FileInfo(path).Length<=4<<20)
+    return new{image="data:image/"+(ext==".jpg"?"jpeg":ext.Substring(1))+";base64,"+Convert.ToBase64String(File.ReadAllBytes(path))};
+   var start=new char[4000];int n;using(var reader=new StreamReader(path))n=reader.ReadBlock(start,0,start.Length);
+   var text=new string(start,0,n);return text.IndexOf('\0')<0?(object)new{text=text}:new{};
+  }
+  /// <summary>
+  /// Opens each reviewed file and throws, naming it, when it is gone or its size, modified time or
+  /// (when given) hash differs from the review. Disposing the result releases the files.
+  /// </summary>
+  internal static IDisposable Verified(Dictionary<string,object> arg){
+   var opened=new Opened();
+   try{
+    foreach(Dictionary<string,object> item in (System.Collections.ArrayList)arg["items"]){
+     var path=(string)item["path"];opened.Add(new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read));var f=new FileInfo(path);object hash;
+     if(f.Length!=Convert.ToInt64(item["size"])||Millis(f.LastWriteTimeUtc)!=Convert.ToInt64(item["modified"])||item.TryGetValue("hash",out hash)&&hash!=null&&App.Digest(path)!=(string)hash)
+      throw new IOException("Changed since review, nothing was moved: "+path);
+    }
+   }catch{opened.Dispose();throw;}
+   return opened;
+  }
+ }
+ static class Recycle {
+  [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)]
+  struct SHFILEOPSTRUCT{public IntPtr hwnd;public uint wFunc;public string pFrom,pTo;public ushort fFlags;public bool fAnyOperationsAborted;public IntPtr hNameMappings;public string lpszProgressTitle;}
+  [DllImport("shell32.dll",CharSet=CharSet.Unicode)]
+  static extern int SHFileOperationW(ref SHFILEOPSTRUCT op);
+  /// <summary>
+  /// One FO_DELETE with undo, no confirmation and a warning before anything would be deleted for
+  /// good. Reports the paths that are gone afterwards.
+  /// </summary>
+  internal static object Send(Dictionary<string,object> arg,IntPtr owner){
+   var paths=new List<string>();foreach(Dictionary<string,object> item in (System.Collections.ArrayList)arg["items"])paths.Add((string)item["path"]);
+   var op=new SHFILEOPSTRUCT{hwnd=owner,wFunc=3,pFrom=string.Join("\0",paths)+"\0\0",fFlags=0x40|0x10|0x4000};
+   int result=SHFileOperationW(ref op);if(result!=0)throw new IOException("The move to the Recycle Bin failed with code "+result+".");
+   return new{sent=paths.FindAll(delegate(string p){return !File.Exists(p);}),aborted=op.fAnyOperationsAborted};
+  }
+ }
 }
