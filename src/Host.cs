@@ -111,8 +111,7 @@ namespace Brisavik {
    try{if(File.Exists(file))File.Replace(temp,file,null);else File.Move(temp,file);}finally{if(File.Exists(temp))File.Delete(temp);}
   }
   /// <summary>
-  /// Walks the folder and its subfolders without following reparse points, counting the folders it
-  /// may not read, and hands the files on in batches.
+  /// Reparse points (junctions, links) to folders are not followed; unreadable folders are counted.
   /// </summary>
   internal static object Scan(string root,CancellationToken token,Action<List<Dictionary<string,object>>> onBatch){
    int count=0,skipped=0;var part=new List<Dictionary<string,object>>();var folders=new Stack<DirectoryInfo>();folders.Push(new DirectoryInfo(root));
@@ -162,10 +161,6 @@ namespace Brisavik {
   struct SHFILEOPSTRUCT{public IntPtr hwnd;public uint wFunc;public string pFrom,pTo;public ushort fFlags;public bool fAnyOperationsAborted;public IntPtr hNameMappings;public string lpszProgressTitle;}
   [DllImport("shell32.dll",CharSet=CharSet.Unicode)]
   static extern int SHFileOperationW(ref SHFILEOPSTRUCT op);
-  /// <summary>
-  /// One FO_DELETE with undo, no confirmation and a warning before anything would be deleted for
-  /// good. Reports the paths that are gone afterwards.
-  /// </summary>
   internal static object Send(Dictionary<string,object> arg,IntPtr owner){
    var paths=new List<string>();foreach(Dictionary<string,object> item in (System.Collections.ArrayList)arg["items"])paths.Add((string)item["path"]);
    var op=new SHFILEOPSTRUCT{hwnd=owner,wFunc=3,pFrom=string.Join("\0",paths)+"\0\0",fFlags=0x40|0x10|0x4000};
