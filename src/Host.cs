@@ -64,15 +64,15 @@ namespace Brisavik {
        if(dlg.ShowDialog(this)!=DialogResult.OK)throw new OperationCanceledException("Selection cancelled.");
        folder=dlg.SelectedPath;
       }
-      cancellation=new CancellationTokenSource();stop.Visible=true;
+      var own=cancellation=new CancellationTokenSource();stop.Visible=true;
       try{
        v=await Task.Run(delegate{
         // Each batch is marshalled to the UI thread with Invoke before calling into the page.
-        return Storage.Scan(folder,cancellation.Token,delegate(List<Dictionary<string,object>> part){
+        return Storage.Scan(folder,own.Token,delegate(List<Dictionary<string,object>> part){
          var payload=json.Serialize(new{stream=arg["stream"],root=folder,files=part});
          Invoke(new Action(delegate{web.Document.InvokeScript("receiveBatch",new object[]{payload});}));
         });});
-      }finally{stop.Visible=false;cancellation.Dispose();cancellation=null;}
+      }finally{own.Dispose();if(cancellation==own){stop.Visible=false;cancellation=null;}}
       break;}
      case "preview":
       v=await Task.Run(delegate{return Storage.Preview(arg);});break;
