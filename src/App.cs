@@ -57,8 +57,8 @@ namespace Brisavik {
      var temp=Path.Combine(InstallDir,Guid.NewGuid().ToString("N")+".tmp");File.Copy(Application.ExecutablePath,temp);
      // The finally removes the temp copy only if the replace or move did not consume it.
      try{if(File.Exists(exe))File.Replace(temp,exe,null);else File.Move(temp,exe);}finally{if(File.Exists(temp))File.Delete(temp);}
-     Shortcut(Link(Environment.GetFolderPath(Environment.SpecialFolder.Programs)),exe);
-     if(desktop.Checked)Shortcut(Link(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)),exe);
+     Shortcut(startLink,exe);
+     if(desktop.Checked)Shortcut(deskLink,exe);
      using(var key=Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Brisavik")){
       // Hashes are taken after the files and shortcuts exist. Uninstall later deletes only files
       // that still match these values.
